@@ -9,222 +9,222 @@ namespace Configurator
 {
     internal unsafe partial class Module1
     {
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "ResumeThread", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static uint ResumeThread(void* _Thread);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "SuspendThread", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static uint SuspendThread(void* _Thread);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void* @new(uint _Size);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int CloseHandle(void* hObject);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "ReleaseMutex", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int ReleaseMutex(void* hHandle);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "PurgeComm", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int PurgeComm(void* hFile, uint dwFlags);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "WaitCommEvent", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int WaitCommEvent(void* hFile, uint* lpEvtMask, _OVERLAPPED* lpOverlapped);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "WaitForMultipleObjects", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static uint WaitForMultipleObjects(uint nCount, void** lpHandles, int bWaitAll, uint dwMilliseconds);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("msvcrt.dll", EntryPoint = "_CxxThrowException", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void _CxxThrowException(void* pExceptionObject, _s__ThrowInfo* pThrowInfo);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "_hypot", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static double _hypot(double _X, double _Y);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "SetCommMask", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int SetCommMask(void* hFile, uint dwEvtMask);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "CreateEventW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void* CreateEventW(_SECURITY_ATTRIBUTES* lpEventAttributes, int bManualReset, int bInitialState, char* lpName);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "CreateSemaphoreW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void* CreateSemaphoreW(_SECURITY_ATTRIBUTES* lpSemaphoreAttributes, int lInitialCount, int lMaximumCount, char* lpName);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "ResetEvent", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int ResetEvent(void* hEvent);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void delete(void* _Ptr);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "GetLastError", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static uint GetLastError();
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "clock", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int clock();
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "ReleaseSemaphore", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int ReleaseSemaphore(void* hSemaphore, int lReleaseCount, int* lpPreviousCount);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "GetOverlappedResult", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int GetOverlappedResult(void* hFile, _OVERLAPPED* lpOverlapped, uint* lpNumberOfBytesTransferred, int bWait);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void DeleteArray(void* _Ptr);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "CreateFileW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void* CreateFileW(char* lpFileName, uint dwDesiredAccess, uint dwShareMode, _SECURITY_ATTRIBUTES* lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, void* hTemplateFile);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "ReadFile", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int ReadFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToRead, uint* lpNumberOfBytesRead, _OVERLAPPED* lpOverlapped);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "wcstol", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int wcstol(char* _String, char** _EndPtr, int _Radix);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "Sleep", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static void Sleep(uint dwMilliseconds);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "TerminateThread", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int TerminateThread(void* hThread, uint dwExitCode);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "_errno", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int* _errno();
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "SetCommTimeouts", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int SetCommTimeouts(void* hFile, _COMMTIMEOUTS* lpCommTimeouts);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "SetCommState", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int SetCommState(void* hFile, _DCB* lpDCB);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "WriteFile", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int WriteFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToWrite, uint* lpNumberOfBytesWritten, _OVERLAPPED* lpOverlapped);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "SetEvent", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int SetEvent(void* hEvent);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "WaitForSingleObject", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static uint WaitForSingleObject(void* hHandle, uint dwMilliseconds);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "GetCommState", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int GetCommState(void* hFile, _DCB* lpDCB);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "ClearCommError", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int ClearCommError(void* hFile, uint* lpErrors, _COMSTAT* lpStat);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void* NewArray(uint _Size);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "memmove", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void* memmove(void* _Dst, void* _Src, uint _Size);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "CreateMutexW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static void* CreateMutexW(_SECURITY_ATTRIBUTES* lpMutexAttributes, int bInitialOwner, char* lpName);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "SetupComm", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int SetupComm(void* hFile, uint dwInQueue, uint dwOutQueue);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+        [DllImport("msvcp140.dll", EntryPoint = "?write@?$basic_ostream@DU?$char_traits@D@std@@@std@@QAEAAV12@PBD_J@Z", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static std.cv* OstreamWrite(std.cv* _This, sbyte* _Str, long _Count);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+        [DllImport("msvcp140.dll", EntryPoint = "?read@?$basic_istream@DU?$char_traits@D@std@@@std@@QAEAAV12@PAD_J@Z", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static std.cr* IstreamRead(std.cr* _This, sbyte* _Str, long _Count);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "LoadLibraryW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static HINSTANCE__* LoadLibraryW(char* lpLibFileName);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("kernel32.dll", EntryPoint = "FreeLibrary", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static int FreeLibrary(HINSTANCE__* hLibModule);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "srand", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static void srand(uint _Seed);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "rand", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static int rand();
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcrt.dll", EntryPoint = "strncpy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern unsafe static sbyte* strncpy(sbyte* _Dest, sbyte* _Source, uint _Count);
@@ -722,7 +722,7 @@ namespace Configurator
             // this queue the element is a byte, so the allocation is capacity bytes.
             p[14] = 0;
             *(ushort*)(p + 4) = capacity;
-            *(void**)p = NewArray(capacity);
+            *(void**)(p + 16) = NewArray(capacity);
             p[14] = 1;
             *(ushort*)(p + 8) = 0;
             *(ushort*)(p + 10) = 0;
@@ -754,12 +754,12 @@ namespace Configurator
             *(ushort*)(p + 12) = 0;
         }
 
-        internal static byte Queue_GetStatus(spcQueue.iy* b)
+        internal static byte Queue_GetStatus(spcQueue.CommandQueue* b)
         {
             return ((byte*)b)[6];
         }
 
-        internal static void Queue_Clear(spcQueue.iy* b)
+        internal static void Queue_Clear(spcQueue.CommandQueue* b)
         {
             byte* p = (byte*)b;
             *(ushort*)(p + 8) = 0;
@@ -768,12 +768,12 @@ namespace Configurator
             *(ushort*)(p + 12) = 0;
         }
 
-        internal static spcQueue.iy* Queue_Construct(spcQueue.iy* b, ushort capacity, bool writefull)
+        internal static spcQueue.CommandQueue* Queue_Construct(spcQueue.CommandQueue* b, ushort capacity, bool writefull)
         {
             byte* p = (byte*)b;
             p[14] = 0;
             *(ushort*)(p + 4) = capacity;
-            *(void**)p = NewArray((uint)capacity << 2);
+            *(void**)(p + 16) = NewArray((uint)capacity << 2);
             p[14] = 1;
             *(ushort*)(p + 8) = 0;
             *(ushort*)(p + 10) = 0;
@@ -782,7 +782,7 @@ namespace Configurator
             return b;
         }
 
-        internal static void Queue_Reset(spcQueue.iy* b)
+        internal static void Queue_Reset(spcQueue.CommandQueue* b)
         {
             byte* p = (byte*)b;
             *(ushort*)(p + 8) = 0;
@@ -791,17 +791,17 @@ namespace Configurator
             *(ushort*)(p + 12) = 0;
         }
 
-        internal static byte Queue_GetStatus(spcQueue.jg* b)
+        internal static byte Queue_GetStatus(spcQueue.FormQueue* b)
         {
             return ((byte*)b)[6];
         }
 
-        internal static spcQueue.jg* Queue_Construct(spcQueue.jg* b, ushort capacity, bool writefull)
+        internal static spcQueue.FormQueue* Queue_Construct(spcQueue.FormQueue* b, ushort capacity, bool writefull)
         {
             byte* p = (byte*)b;
             p[14] = 0;
             *(ushort*)(p + 4) = capacity;
-            *(void**)p = NewArray((uint)capacity << 2);
+            *(void**)(p + 16) = NewArray((uint)capacity << 2);
             p[14] = 1;
             *(ushort*)(p + 8) = 0;
             *(ushort*)(p + 10) = 0;
@@ -810,7 +810,7 @@ namespace Configurator
             return b;
         }
 
-        internal static void Queue_Clear(spcQueue.jg* b)
+        internal static void Queue_Clear(spcQueue.FormQueue* b)
         {
             byte* p = (byte*)b;
             *(ushort*)(p + 8) = 0;
@@ -819,7 +819,7 @@ namespace Configurator
             *(ushort*)(p + 12) = 0;
         }
 
-        internal static void Queue_Reset(spcQueue.jg* b)
+        internal static void Queue_Reset(spcQueue.FormQueue* b)
         {
             byte* p = (byte*)b;
             *(ushort*)(p + 8) = 0;
@@ -1157,14 +1157,46 @@ namespace Configurator
 
         internal static byte ST_Loader_Write(ST_Boot.ST_Loader* b, byte* arr, uint len, ST_Boot.ST_PortSettings portsettings, uint address)
         {
-            ((byte*)b)[85] = 0;
-            return 0;
+            COM_Port.COMPort* port = portsettings.port;
+            byte* buf = stackalloc byte[258];
+            byte result = 0;
+            // Write Memory (0x31) in blocks of at most 256 bytes: N - 1, the data, then their XOR.
+            for (uint done = 0u; done < len && result == 0; done += 256u)
+            {
+                uint n = Math.Min(256u, len - done);
+                buf[0] = (byte)(n - 1u);
+                buf[n + 1u] = buf[0];
+                for (uint i = 0u; i < n; i++)
+                {
+                    buf[i + 1u] = arr[done + i];
+                    buf[n + 1u] ^= buf[i + 1u];
+                }
+                if (!StCommand(port, 0x31) || !StAddress(port, address + done) || port->Write(buf, n + 2u) != n + 2u || !StAck(port, 1000))
+                    result = 1;
+            }
+            ((byte*)b)[85] = result;
+            return result;
         }
 
         internal static byte ST_Loader_Verify(ST_Boot.ST_Loader* b, byte* arr, uint len, ST_Boot.ST_PortSettings portsettings, uint address)
         {
-            ((byte*)b)[85] = 0;
-            return 0;
+            COM_Port.COMPort* port = portsettings.port;
+            byte* buf = stackalloc byte[256];
+            byte result = 0;
+            // Read Memory (0x11) block by block; the result is 1 when the loader fails and 2 on a mismatch.
+            for (uint done = 0u; done < len && result == 0; done += 256u)
+            {
+                uint n = Math.Min(256u, len - done);
+                buf[0] = (byte)(n - 1u);
+                buf[1] = (byte)~buf[0];
+                if (!StCommand(port, 0x11) || !StAddress(port, address + done) || port->Write(buf, 2u) != 2u || !StAck(port, 1000) || port->Read(buf, n, 1000) != n)
+                    result = 1;
+                for (uint i = 0u; i < n && result == 0; i++)
+                    if (buf[i] != arr[done + i])
+                        result = 2;
+            }
+            ((byte*)b)[85] = result;
+            return result;
         }
 
         internal static byte ST_Loader_Fill(ST_Boot.ST_Loader* b, byte arr, uint len, ST_Boot.ST_PortSettings portsettings, uint address)
@@ -1222,9 +1254,8 @@ namespace Configurator
 
         internal static uint FileCaption_Crc(Term_Firm.FileCaption_t* b, uint init)
         {
-            ago();
             // The CRC is taken over the caption's 64 in-memory bytes, with no final XOR.
-            return agp((byte*)b, 64u, init, false);
+            return Crc32Calc((byte*)b, 64u, init, false);
         }
 
         internal static std.cv* StreamWrite(std.cv* stream, Term_Firm.FileCaption_t* caption)
@@ -1258,7 +1289,7 @@ namespace Configurator
             return stream;
         }
 
-        // Layout: size at 0, data pointer at 4, loaded flag at 8, encrypted flag at 9.
+        // Layout: size at 0, loaded flag at 8, encrypted flag at 9, stored CRC at 10, data pointer at 16.
         internal static Term_Firm.Code_t* Code_Construct(Term_Firm.Code_t* b)
         {
             byte* p = (byte*)b;
@@ -1272,7 +1303,7 @@ namespace Configurator
         {
             byte* p = (byte*)b;
             if (p[8] != 0)
-                DeleteArray(*(void**)(p + 4));
+                DeleteArray(*(void**)(p + 16));
             p[8] = 0;
             p[9] = 0;
         }
@@ -1281,7 +1312,7 @@ namespace Configurator
         {
             byte* p = (byte*)b;
             if (p[8] != 0)
-                DeleteArray(*(void**)(p + 4));
+                DeleteArray(*(void**)(p + 16));
             p[8] = 0;
             p[9] = 0;
         }
@@ -1292,7 +1323,7 @@ namespace Configurator
             // An index outside the stored size, or a call on code that is not loaded, throws
             // instead of returning a pointer.
             if (num < *(uint*)p && p[8] != 0)
-                return *(byte**)(p + 4) + num;
+                return *(byte**)(p + 16) + num;
             _CxxThrowException(null, null);
             return null;
         }
@@ -1308,8 +1339,7 @@ namespace Configurator
             // instead of reading past the data.
             if ((*(uint*)p & 3u) != 0u)
                 return 0u;
-            ago();
-            return agp(*(byte**)(p + 4), *(uint*)p, init, false);
+            return Crc32Calc(*(byte**)(p + 16), *(uint*)p, init, false);
         }
 
         internal static void Code_Encrypt(Term_Firm.Code_t* b, uint* key)
@@ -1320,7 +1350,7 @@ namespace Configurator
             // and data is loaded, and the flag at 9 records whether it happened.
             if ((size & 7u) == 0u && p[8] != 0)
             {
-                TeaEncrypt(*(byte**)(p + 4), size, key);
+                TeaEncrypt(*(byte**)(p + 16), size, key);
                 p[9] = 1;
             }
             else
@@ -1337,20 +1367,20 @@ namespace Configurator
             // encrypted flag is left as it was.
             if ((size & 7u) == 0u && p[8] != 0)
             {
-                TeaDecrypt(*(byte**)(p + 4), size, key);
+                TeaDecrypt(*(byte**)(p + 16), size, key);
                 p[9] = 0;
             }
         }
 
         internal static std.cv* StreamWrite(std.cv* stream, Term_Firm.Code_t* code)
         {
-            OstreamWrite(stream, *(sbyte**)((byte*)code + 4), *(uint*)code);
+            OstreamWrite(stream, *(sbyte**)((byte*)code + 16), *(uint*)code);
             return stream;
         }
 
         internal static std.cr* StreamRead(std.cr* stream, Term_Firm.Code_t* code)
         {
-            IstreamRead(stream, *(sbyte**)((byte*)code + 4), *(uint*)code);
+            IstreamRead(stream, *(sbyte**)((byte*)code + 16), *(uint*)code);
             return stream;
         }
 
@@ -1371,7 +1401,6 @@ namespace Configurator
 
         internal static uint FirmWare_Crc(Term_Firm.FirmWare_t* b, uint init)
         {
-            ago();
             uint crc = FileCaption_Crc((Term_Firm.FileCaption_t*)b, init);
             return Code_Crc((Term_Firm.Code_t*)((byte*)b + 64), crc);
         }
@@ -1424,7 +1453,7 @@ namespace Configurator
         internal static byte* Code_GetData(Term_Firm.Code_t* b)
         {
             byte* p = (byte*)b;
-            return p[8] != 0 ? *(byte**)(p + 4) : null;
+            return p[8] != 0 ? *(byte**)(p + 16) : null;
         }
 
         internal static Term_Firm.FirmWare_t* FirmWare_Construct(Term_Firm.FirmWare_t* b)
