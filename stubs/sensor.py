@@ -222,40 +222,22 @@ class Sensor:
         return True
 
 
-def ranged(lo, hi):
-    def conv(s):
-        v = int(s, 0)
-        if not lo <= v <= hi:
-            raise argparse.ArgumentTypeError(f'must be {lo}..{hi}')
-        return v
-    return conv
-
-
-byte = ranged(0, 255)
-
-
-def mpage(s):
-    v = bytes.fromhex(s)
-    if len(v) != 64:
-        raise argparse.ArgumentTypeError('needs 128 hex digits')
-    return v
-
-
 def main():
     ap = argparse.ArgumentParser(description=__doc__.split('\n\n')[0])
     ap.add_argument('--dir', required=True)
     ap.add_argument('--port', type=int, default=1)
-    ap.add_argument('--address', type=byte, default=1)
-    ap.add_argument('--rate', type=byte, default=7)
-    ap.add_argument('--interval', type=byte, default=10)
-    ap.add_argument('--mode', type=byte, default=0)
+    ap.add_argument('--address', type=int, default=1)
+    ap.add_argument('--rate', type=int, default=7)
+    ap.add_argument('--interval', type=int, default=10)
+    ap.add_argument('--mode', type=int, default=0)
     ap.add_argument('--model', default='SM16067')
     ap.add_argument('--serial', default='0001')
     ap.add_argument('--version', default='1.0')
     ap.add_argument('--specinfo', default='')
-    ap.add_argument('--temperature', type=ranged(-32768, 32767), default=215)
-    ap.add_argument('--mpage', type=mpage, default=bytes([0, 1]) + bytes(62))
-    ap.add_argument('--flash-size', type=ranged(PAGE, 1 << 24), default=65536)
+    ap.add_argument('--temperature', type=int, default=215)
+    ap.add_argument('--mpage', type=bytes.fromhex,
+                    default=bytes([0, 1]) + bytes(62))
+    ap.add_argument('--flash-size', type=int, default=65536)
     ap.add_argument('--flash-out')
     a = ap.parse_args()
 

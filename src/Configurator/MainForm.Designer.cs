@@ -112,7 +112,7 @@ namespace Configurator
             this.grpPassport.Controls.Add(this.tbModel);
             this.lblSerial.Location = new System.Drawing.Point(8, 74);
             this.lblSerial.Size = new System.Drawing.Size(90, 16);
-            this.lblSerial.Text = "Серийный номер";
+            this.lblSerial.Text = "Серийный №";
             this.grpPassport.Controls.Add(this.lblSerial);
             this.tbSerial.Location = new System.Drawing.Point(104, 71);
             this.tbSerial.Size = new System.Drawing.Size(190, 20);
@@ -175,7 +175,7 @@ namespace Configurator
             this.grpConfig.Controls.Add(this.nudInterval);
             this.btnSetInterval.Location = new System.Drawing.Point(190, 95);
             this.btnSetInterval.Size = new System.Drawing.Size(104, 25);
-            this.btnSetInterval.Text = "Задать интервал";
+            this.btnSetInterval.Text = "Задать";
             this.btnSetInterval.Click += new System.EventHandler(this.OnSetIntervalClick);
             this.grpConfig.Controls.Add(this.btnSetInterval);
             this.btnReadConfig.Location = new System.Drawing.Point(8, 121);
