@@ -182,17 +182,15 @@ namespace Configurator.Tests
         }
 
         [Fact]
-        public void AbortEndsTheRunningJobAndTheNextCommandRuns()
+        public void AbortQueuedBehindAWaitingCommandEndsTheRunningJobAndTheWaitingCommandRuns()
         {
             using (var standin = new StandIn("--address 1"))
             {
                 var dispatcher = standin.Connect(2);
                 dispatcher.SendCommand(TSensorCommand.tscConnect);
                 Thread.Sleep(150);
-                dispatcher.SendCommand(TSensorCommand.tscAbortTask);
-                Thread.Sleep(100);
                 dispatcher.sensor->addr = 1;
-                var posted = StandIn.Run(dispatcher, FormCommand.fcFillCurTemperature, TSensorCommand.tscReadMeasure);
+                var posted = StandIn.Run(dispatcher, FormCommand.fcFillCurTemperature, TSensorCommand.tscReadMeasure, TSensorCommand.tscAbortTask);
                 Assert.DoesNotContain(FormCommand.fcConnectFailed, posted);
                 StandIn.Stop(dispatcher);
             }

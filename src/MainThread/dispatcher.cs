@@ -106,8 +106,9 @@ namespace MainThread
           TSensorCommand command = command_fifo->GetHead();
 
           // While a job runs, only abort, terminate and tscOpenPassportIO get through. Any other
-          // command goes back to the head with a fresh signal, so it is retried on the next pass,
-          // ahead of later commands.
+          // command goes back to the tail with a fresh signal, so the commands queued behind it are
+          // still reached, and it is retried after them; the short sleep keeps the loop from
+          // spinning while it waits.
           if (curtask.IsAlive || busy)
           {
             switch (command)
@@ -118,6 +119,7 @@ namespace MainThread
                 break;
               default:
                 ReturnCommand(command);
+                Sleep(10);
                 continue;
             }
           }
@@ -176,7 +178,7 @@ namespace MainThread
               break;
             case TSensorCommand.tscAbortTask:
               // The aborted worker never reaches its own busy = false, so it is cleared here.
-              if (busy)
+              if (curtask.IsAlive || busy)
               {
                 curtask.Abort();
                 busy = false;
@@ -654,7 +656,7 @@ namespace MainThread
     {
       // The release replaces the signal this command consumed, so the queue length and semaphore
       // count stay equal.
-      command_fifo->AddHead(command);
+      command_fifo->Add(command);
       ReleaseSemaphore(Event, 1, IntPtr.Zero);
     }
 
