@@ -15,7 +15,7 @@ namespace Configurator.Tests
     {
         static string Text(sbyte* field, byte len)
         {
-            return Module1.Cp1251ToString(field, len).TrimEnd('\0');
+            return Module1.Cp1251ToString(field, len);
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace Configurator
             cbBaud.SelectedIndex = cbRate.SelectedIndex;
             Term_Firm.FileCaption_t caption;
             Module1.FileCaption_Construct(&caption);
-            knownmodel = Module1.Cp1251ToString((sbyte*)&caption + 25, 8).TrimEnd('\0');
+            knownmodel = Module1.Cp1251ToString((sbyte*)&caption + 25, 8);
             cbType.Items.Add(knownmodel);
 
             dispatcher = new Dispatcher();
@@ -64,7 +64,7 @@ namespace Configurator
 
         void CheckType()
         {
-            string model = Module1.Cp1251ToString(Work->passport.model, 16).TrimEnd('\0');
+            string model = Module1.Cp1251ToString(Work->passport.model, 16);
             cbType.SelectedIndex = model == knownmodel ? 0 : -1;
             if (model != knownmodel)
                 lblStatus.Text = "Неизвестная модель датчика: " + model;
@@ -97,15 +97,15 @@ namespace Configurator
                     CheckType();
                     break;
                 case FormCommand.fcFillPassport:
-                    tbModel.Text = Module1.Cp1251ToString(Work->passport.model, 16).TrimEnd('\0');
-                    tbSerial.Text = Module1.Cp1251ToString(Work->passport.serial, 16).TrimEnd('\0');
-                    tbVersion.Text = Module1.Cp1251ToString(Work->passport.version, 24).TrimEnd('\0');
+                    tbModel.Text = Module1.Cp1251ToString(Work->passport.model, 16);
+                    tbSerial.Text = Module1.Cp1251ToString(Work->passport.serial, 16);
+                    tbVersion.Text = Module1.Cp1251ToString(Work->passport.version, 24);
                     break;
                 case FormCommand.fcFillConfig:
                     FillConfig(&Work->config);
                     break;
                 case FormCommand.fcFillSpecInfo:
-                    tbSpecInfo.Text = Module1.Cp1251ToString(Work->specinfo.text, 64).TrimEnd('\0');
+                    tbSpecInfo.Text = Module1.Cp1251ToString(Work->specinfo.text, 64);
                     break;
                 case FormCommand.fcFillMPage:
                     StringBuilder page = new StringBuilder();

@@ -1108,17 +1108,18 @@ namespace Configurator
         internal static string Cp1251ToString(sbyte* str, byte maxlen)
         {
             Encoding cp1251 = Encoding.GetEncoding("windows-1251");
-            // The array always has maxlen bytes. Bytes after the first zero stay zero, so the
-            // decoded string is padded with NUL characters up to maxlen.
+            // Only the bytes before the first zero (or all maxlen bytes, when there is none) are
+            // decoded, so the string carries no NUL padding.
             byte[] raw = new byte[maxlen];
-            for (byte i = 0; i < maxlen; i++)
+            byte i;
+            for (i = 0; i < maxlen; i++)
             {
                 sbyte c = str[i];
                 if (c == 0)
                     break;
                 raw[i] = (byte)c;
             }
-            byte[] unicode = Encoding.Convert(cp1251, Encoding.Unicode, raw);
+            byte[] unicode = Encoding.Convert(cp1251, Encoding.Unicode, raw, 0, i);
             return new string(Encoding.Unicode.GetChars(unicode));
         }
 
