@@ -84,12 +84,12 @@ namespace Configurator
             }
         }
 
-        internal static byte anp(spcQueue.dw* b, byte el)
+        internal static byte Queue_Push(spcQueue.ByteQueue* b, byte el)
         {
             return Queue_Push((byte*)b, el, 1, false);
         }
 
-        internal static byte anq(spcQueue.dw* b)
+        internal static byte Queue_Pop(spcQueue.ByteQueue* b)
         {
             return (byte)Queue_Pop((byte*)b, 1);
         }

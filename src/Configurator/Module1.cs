@@ -455,7 +455,7 @@ namespace Configurator
             // Every byte is queued while the write mutex is held, so the writer thread never sees
             // half of a call's data.
             for (ushort i = 0; i < len; i++)
-                anp((spcQueue.dw*)(p + 252), buf[i]);
+                Queue_Push((spcQueue.ByteQueue*)(p + 252), buf[i]);
             // The status is sampled before the mutex is released, so it belongs to the same queue
             // state the bytes were pushed into.
             byte status = p[258];
@@ -473,7 +473,7 @@ namespace Configurator
             if (wait == 258u || wait == uint.MaxValue || wait == 128u)
                 _CxxThrowException(null, null);
             for (ushort i = 0; i < len; i++)
-                buf[i] = anq((spcQueue.dw*)(p + 176));
+                buf[i] = Queue_Pop((spcQueue.ByteQueue*)(p + 176));
             byte status = p[182];
             ReleaseMutex(*(void**)(p + 164));
             return status;
@@ -563,11 +563,11 @@ namespace Configurator
         {
             byte* p = (byte*)b;
             if (timeout == 0u)
-                return anp((spcQueue.dw*)(p + 252), el);
+                return Queue_Push((spcQueue.ByteQueue*)(p + 252), el);
             uint wait = WaitForSingleObject(*(void**)(p + 240), timeout);
             if (wait == 258u || wait == uint.MaxValue || wait == 128u)
                 _CxxThrowException(null, null);
-            byte status = anp((spcQueue.dw*)(p + 252), el);
+            byte status = Queue_Push((spcQueue.ByteQueue*)(p + 252), el);
             ReleaseMutex(*(void**)(p + 240));
             return status;
         }
@@ -577,7 +577,7 @@ namespace Configurator
             byte* p = (byte*)b;
             if (timeout == 0u)
             {
-                byte value = anq((spcQueue.dw*)(p + 252));
+                byte value = Queue_Pop((spcQueue.ByteQueue*)(p + 252));
                 if (status != null)
                     *status = p[258];
                 return value;
@@ -585,7 +585,7 @@ namespace Configurator
             uint wait = WaitForSingleObject(*(void**)(p + 240), timeout);
             if (wait == 258u || wait == uint.MaxValue || wait == 128u)
                 _CxxThrowException(null, null);
-            byte result = anq((spcQueue.dw*)(p + 252));
+            byte result = Queue_Pop((spcQueue.ByteQueue*)(p + 252));
             if (status != null)
                 *status = p[258];
             ReleaseMutex(*(void**)(p + 240));
@@ -600,13 +600,13 @@ namespace Configurator
             PurgeComm(*(void**)(p + 116), 4u);
             if (timeout == 0u)
             {
-                Queue_Clear((spcQueue.dw*)(p + 252));
+                Queue_Clear((spcQueue.ByteQueue*)(p + 252));
                 return 0;
             }
             uint wait = WaitForSingleObject(*(void**)(p + 240), timeout);
             if (wait == 258u || wait == uint.MaxValue || wait == 128u)
                 _CxxThrowException(null, null);
-            Queue_Clear((spcQueue.dw*)(p + 252));
+            Queue_Clear((spcQueue.ByteQueue*)(p + 252));
             ReleaseMutex(*(void**)(p + 240));
             return 0;
         }
@@ -641,11 +641,11 @@ namespace Configurator
         {
             byte* p = (byte*)b;
             if (timeout == 0u)
-                return anp((spcQueue.dw*)(p + 176), el);
+                return Queue_Push((spcQueue.ByteQueue*)(p + 176), el);
             uint wait = WaitForSingleObject(*(void**)(p + 164), timeout);
             if (wait == 258u || wait == uint.MaxValue || wait == 128u)
                 _CxxThrowException(null, null);
-            byte status = anp((spcQueue.dw*)(p + 176), el);
+            byte status = Queue_Push((spcQueue.ByteQueue*)(p + 176), el);
             ReleaseMutex(*(void**)(p + 164));
             return status;
         }
@@ -655,7 +655,7 @@ namespace Configurator
             byte* p = (byte*)b;
             if (timeout == 0u)
             {
-                byte value = anq((spcQueue.dw*)(p + 176));
+                byte value = Queue_Pop((spcQueue.ByteQueue*)(p + 176));
                 if (status != null)
                     *status = p[182];
                 return value;
@@ -663,7 +663,7 @@ namespace Configurator
             uint wait = WaitForSingleObject(*(void**)(p + 164), timeout);
             if (wait == 258u || wait == uint.MaxValue || wait == 128u)
                 _CxxThrowException(null, null);
-            byte result = anq((spcQueue.dw*)(p + 176));
+            byte result = Queue_Pop((spcQueue.ByteQueue*)(p + 176));
             if (status != null)
                 *status = p[182];
             ReleaseMutex(*(void**)(p + 164));
@@ -705,17 +705,17 @@ namespace Configurator
                 ResumeThread(*(void**)((byte*)b + 196));
         }
 
-        internal static byte Queue_GetStatus(spcQueue.dw* b)
+        internal static byte Queue_GetStatus(spcQueue.ByteQueue* b)
         {
             return ((byte*)b)[6];
         }
 
-        internal static ushort Queue_GetCount(spcQueue.dw* b)
+        internal static ushort Queue_GetCount(spcQueue.ByteQueue* b)
         {
             return *(ushort*)((byte*)b + 12);
         }
 
-        internal static spcQueue.dw* Queue_Construct(spcQueue.dw* b, ushort capacity, bool writefull)
+        internal static spcQueue.ByteQueue* Queue_Construct(spcQueue.ByteQueue* b, ushort capacity, bool writefull)
         {
             byte* p = (byte*)b;
             // The byte at 14 is cleared until the buffer is allocated and set once it exists. For
@@ -733,7 +733,7 @@ namespace Configurator
             return b;
         }
 
-        internal static void Queue_Clear(spcQueue.dw* b)
+        internal static void Queue_Clear(spcQueue.ByteQueue* b)
         {
             byte* p = (byte*)b;
             *(ushort*)(p + 8) = 0;
@@ -745,7 +745,7 @@ namespace Configurator
             *(ushort*)(p + 12) = 0;
         }
 
-        internal static void Queue_Reset(spcQueue.dw* b)
+        internal static void Queue_Reset(spcQueue.ByteQueue* b)
         {
             byte* p = (byte*)b;
             *(ushort*)(p + 8) = 0;

@@ -9,7 +9,7 @@ namespace spcQueue
   /// The byte queue of the threaded port, in the layout of Module1's Queue_* functions.
   /// </summary>
   [StructLayout(LayoutKind.Sequential, Size = 24)]
-  unsafe struct dw
+  unsafe struct ByteQueue
   {
     fixed byte raw[24];
   }
