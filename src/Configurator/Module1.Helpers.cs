@@ -94,7 +94,7 @@ namespace Configurator
             return (byte)Queue_Pop((byte*)b, 1);
         }
 
-        internal static void auw(std.cv* stream, sbyte c)
+        internal static void OstreamPut(std.ostream* stream, sbyte c)
         {
             OstreamWrite(stream, &c, 1L);
         }

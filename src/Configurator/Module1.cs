@@ -197,12 +197,12 @@ namespace Configurator
         [DllImport("msvcp140.dll", EntryPoint = "?write@?$basic_ostream@DU?$char_traits@D@std@@@std@@QAEAAV12@PBD_J@Z", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern unsafe static std.cv* OstreamWrite(std.cv* _This, sbyte* _Str, long _Count);
+        internal extern unsafe static std.ostream* OstreamWrite(std.ostream* _This, sbyte* _Str, long _Count);
 
         [DllImport("msvcp140.dll", EntryPoint = "?read@?$basic_istream@DU?$char_traits@D@std@@@std@@QAEAAV12@PAD_J@Z", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern unsafe static std.cr* IstreamRead(std.cr* _This, sbyte* _Str, long _Count);
+        internal extern unsafe static std.istream* IstreamRead(std.istream* _This, sbyte* _Str, long _Count);
 
         [DllImport("kernel32.dll", EntryPoint = "LoadLibraryW", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -1259,14 +1259,14 @@ namespace Configurator
             return Crc32Calc((byte*)b, 64u, init, false);
         }
 
-        internal static std.cv* StreamWrite(std.cv* stream, Term_Firm.FileCaption_t* caption)
+        internal static std.ostream* StreamWrite(std.ostream* stream, Term_Firm.FileCaption_t* caption)
         {
             byte* p = (byte*)caption;
             // The fields are written in their in-memory order: 8 + 16 + 1 + 8 + 8 + 3*2 + 2*4 + 4
             // + 5 = 64 bytes. This is the same 64 bytes that FileCaption_Crc covers.
             OstreamWrite(stream, (sbyte*)p, 8L);
             OstreamWrite(stream, (sbyte*)(p + 8), 16L);
-            auw(stream, (sbyte)p[24]);
+            OstreamPut(stream, (sbyte)p[24]);
             OstreamWrite(stream, (sbyte*)(p + 25), 8L);
             OstreamWrite(stream, (sbyte*)(p + 33), 8L);
             for (byte k = 0; k < 3; k++)
@@ -1275,17 +1275,17 @@ namespace Configurator
                 // format therefore stays little-endian whatever the in-memory representation.
                 ushort value = *(ushort*)(p + 41 + k * 2);
                 for (byte i = 0; i < 2; i++)
-                    auw(stream, (sbyte)(value >> (i << 3)));
+                    OstreamPut(stream, (sbyte)(value >> (i << 3)));
             }
             for (byte k = 0; k < 2; k++)
             {
                 uint value = *(uint*)(p + 47 + k * 4);
                 for (byte i = 0; i < 4; i++)
-                    auw(stream, (sbyte)(value >> (i << 3)));
+                    OstreamPut(stream, (sbyte)(value >> (i << 3)));
             }
             uint size = *(uint*)(p + 55);
             for (byte i = 0; i < 4; i++)
-                auw(stream, (sbyte)(size >> (i << 3)));
+                OstreamPut(stream, (sbyte)(size >> (i << 3)));
             OstreamWrite(stream, (sbyte*)(p + 59), 5L);
             return stream;
         }
@@ -1373,13 +1373,13 @@ namespace Configurator
             }
         }
 
-        internal static std.cv* StreamWrite(std.cv* stream, Term_Firm.Code_t* code)
+        internal static std.ostream* StreamWrite(std.ostream* stream, Term_Firm.Code_t* code)
         {
             OstreamWrite(stream, *(sbyte**)((byte*)code + 16), *(uint*)code);
             return stream;
         }
 
-        internal static std.cr* StreamRead(std.cr* stream, Term_Firm.Code_t* code)
+        internal static std.istream* StreamRead(std.istream* stream, Term_Firm.Code_t* code)
         {
             IstreamRead(stream, *(sbyte**)((byte*)code + 16), *(uint*)code);
             return stream;

@@ -63,11 +63,11 @@ namespace Configurator
 namespace std
 {
     // The C++ runtime's output and input streams; only pointers to them are passed on.
-    internal struct cv
+    internal struct ostream
     {
     }
 
-    internal struct cr
+    internal struct istream
     {
     }
 }
