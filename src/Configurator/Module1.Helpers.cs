@@ -17,7 +17,7 @@ namespace Configurator
         }
 
         // Appends one byte at the cursor; bytes after the 3 header bytes count as data.
-        internal static void aoz(LLS.LLSMessage* b, byte x)
+        internal static void LLSMessage_AppendByte(LLS.LLSMessage* b, byte x)
         {
             byte* p = (byte*)b;
             byte** cursor = (byte**)(p + 76);
@@ -127,7 +127,7 @@ namespace Configurator
         }
 
         // Reads the file into the code buffer, padded with 0xFF to whole words and at least extendtosize.
-        internal static byte aua(Term_Firm.Code_t* code, char* filepath, uint extendtosize)
+        internal static byte Code_Load(Term_Firm.Code_t* code, char* filepath, uint extendtosize)
         {
             byte[] data;
             try
@@ -193,7 +193,7 @@ namespace Configurator
         }
 
         // Extended Erase (0x44) of the listed pages.
-        internal static byte awf(TSensor.TSensor_t* b, ushort* list, byte pages)
+        internal static byte TSensor_ErasePageList(TSensor.TSensor_t* b, ushort* list, byte pages)
         {
             COM_Port.COMPort* port = b->port;
             if (!StCommand(port, 0x44))

@@ -903,7 +903,7 @@ namespace Configurator
             if (((byte*)b)[75] + len >= 74)
                 return 1;
             for (byte i = 0; i < len; i++)
-                aoz(b, buf[i]);
+                LLSMessage_AppendByte(b, buf[i]);
             return 0;
         }
 
@@ -1390,7 +1390,7 @@ namespace Configurator
             byte* p = (byte*)b;
             Term_Firm.Code_t* code = (Term_Firm.Code_t*)(p + 64);
             // A load failure returns 3 before any header field is written.
-            if (aua(code, filepath, extendtosize) != 0)
+            if (Code_Load(code, filepath, extendtosize) != 0)
                 return 3;
             // The random word is seeded from clock(), so it varies between runs.
             srand((uint)clock());
@@ -1484,8 +1484,8 @@ namespace Configurator
             ushort* list = (ushort*)NewArray((uint)pages << 1);
             for (ushort i = 0; i < pages; i++)
                 list[i] = (ushort)(i + first);
-            byte result = awf(b, list, pages);
-            // The page list is freed after awf returns, so awf must not keep the pointer.
+            byte result = TSensor_ErasePageList(b, list, pages);
+            // The page list is freed after TSensor_ErasePageList returns, so it must not keep the pointer.
             DeleteArray(list);
             return result;
         }
