@@ -6,14 +6,14 @@ namespace Configurator
 {
     internal unsafe partial class Module1
     {
-        internal static HINSTANCE__* aap;
+        internal static HINSTANCE__* library;
 
         static readonly object queuelock = new object();
 
         // Released when a library was loaded: 0 then lets TSensor_Release unload it.
-        internal static byte asj()
+        internal static byte Library_Release()
         {
-            return aap != null ? (byte)0 : (byte)1;
+            return library != null ? (byte)0 : (byte)1;
         }
 
         // Appends one byte at the cursor; bytes after the 3 header bytes count as data.
@@ -100,7 +100,7 @@ namespace Configurator
         }
 
         // Opens the threaded port's handle with the line settings kept in its DCB at 68.
-        internal static byte ajn(COM_Port.COMPort* b, char* path, uint rate, byte bytesize, byte parity, byte stopbits, uint inqueue, uint outqueue)
+        internal static byte COMPort_Open(COM_Port.COMPort* b, char* path, uint rate, byte bytesize, byte parity, byte stopbits, uint inqueue, uint outqueue)
         {
             byte* p = (byte*)b;
             void* handle = OpenPortFile(path, null);
@@ -119,7 +119,7 @@ namespace Configurator
         }
 
         // The reader waits for received characters (EV_RXCHAR).
-        internal static void ajw(COM_Port.COMPort* b)
+        internal static void COMPort_PrepareReader(COM_Port.COMPort* b)
         {
             byte* p = (byte*)b;
             if (p[65] != 0)

@@ -379,7 +379,7 @@ namespace Configurator
             // The name has a small-buffer layout. When the capacity word at +20 is 8 or more, the
             // characters live behind the pointer at +0; otherwise they are stored inline.
             char* path = *(uint*)(name + 20) >= 8u ? *(char**)name : (char*)name;
-            byte result = ajn(b, path, *(uint*)(p + 48), p[54], p[52], p[53], *(uint*)(p + 56), *(uint*)(p + 60));
+            byte result = COMPort_Open(b, path, *(uint*)(p + 48), p[54], p[52], p[53], *(uint*)(p + 56), *(uint*)(p + 60));
             // Both events are set after the reopen, successful or not, so threads blocked on them
             // wake and see the new port state.
             SetEvent(*(void**)(p + 248));
@@ -692,9 +692,9 @@ namespace Configurator
 
         internal static void COMPort_StartReader(COM_Port.COMPort* b)
         {
-            // ajw runs before the open flag is checked, and the reader thread is resumed only when
-            // the port is open.
-            ajw(b);
+            // COMPort_PrepareReader runs before the open flag is checked, and the reader thread is
+            // resumed only when the port is open.
+            COMPort_PrepareReader(b);
             if (((byte*)b)[65] != 0)
                 ResumeThread(*(void**)((byte*)b + 120));
         }
@@ -1153,7 +1153,7 @@ namespace Configurator
 
         internal static void UnloadLibrary()
         {
-            FreeLibrary(aap);
+            FreeLibrary(library);
         }
 
         internal static byte ST_Loader_Write(ST_Boot.ST_Loader* b, byte* arr, uint len, ST_Boot.ST_PortSettings portsettings, uint address)
@@ -1492,8 +1492,8 @@ namespace Configurator
 
         internal static byte TSensor_Release(TSensor.TSensor_t* b)
         {
-            byte result = asj();
-            // The library is unloaded only when asj reports success (0).
+            byte result = Library_Release();
+            // The library is unloaded only when Library_Release reports success (0).
             if (result == 0)
                 UnloadLibrary();
             return result;
