@@ -836,7 +836,7 @@ namespace Configurator
                 // | 0x80 equals (crc >> 1) ^ 0x8C, because the shifted value never has its top bit
                 // set.
                 if (((b ^ crc) & 1) != 0)
-                    crc = (byte)(((byte)(crc ^ 0x18) >> 1) | 0x80);
+                    crc = (byte)(((crc ^ 0x18) >> 1) | 0x80);
                 else
                     crc = (byte)(crc >> 1);
                 // Data bits are consumed least significant first, to match the reflected register.
