@@ -13,11 +13,6 @@ namespace Configurator.Tests
     // Each job as the window runs it: a command to the dispatcher, then what it posts.
     public unsafe class JobTests
     {
-        static string Text(sbyte* field, byte len)
-        {
-            return Module1.Cp1251ToString(field, len);
-        }
-
         [Fact]
         public void ScanFindsThePortThatExistsAndNotAnother()
         {
@@ -39,7 +34,7 @@ namespace Configurator.Tests
                 var dispatcher = standin.Connect(3);
                 var posted = StandIn.Run(dispatcher, FormCommand.fcFillSpecInfo, TSensorCommand.tscConnect, TSensorCommand.tscReadSpecInfo);
                 Assert.Equal(new[] { FormCommand.fcFillStatusText, FormCommand.fcFillStatusText, FormCommand.fcFillStatusText, FormCommand.tscCheckTypes, FormCommand.fcFillSpecInfo }, posted.ToArray());
-                Assert.Equal("SM16067", Text(dispatcher.sensor->work_copy.passport.model, 16));
+                Assert.Equal("SM16067", Module1.Cp1251ToString(dispatcher.sensor->work_copy.passport.model, 16));
                 Assert.Equal(12, dispatcher.sensor->work_copy.config.interval);
                 Assert.Equal(-57, dispatcher.sensor->cur_measure_copy);
                 StandIn.Stop(dispatcher);
@@ -56,7 +51,7 @@ namespace Configurator.Tests
                 dispatcher.sensor->temp_copy.passport = dispatcher.sensor->work_copy.passport;
                 Module1.StringToCp1251("Т-4711", dispatcher.sensor->temp_copy.passport.serial, 16);
                 StandIn.Run(dispatcher, FormCommand.fcFillPassport, TSensorCommand.tscWritePassport, TSensorCommand.tscReadPassport);
-                Assert.Equal("Т-4711", Text(dispatcher.sensor->work_copy.passport.serial, 16));
+                Assert.Equal("Т-4711", Module1.Cp1251ToString(dispatcher.sensor->work_copy.passport.serial, 16));
                 StandIn.Stop(dispatcher);
             }
         }
@@ -103,7 +98,7 @@ namespace Configurator.Tests
                 var dispatcher = standin.Connect();
                 Module1.StringToCp1251("Склад 3, ёмкость", dispatcher.sensor->temp_copy.specinfo.text, 64);
                 StandIn.Run(dispatcher, FormCommand.fcFillSpecInfo, TSensorCommand.tscWriteSpecInfo, TSensorCommand.tscReadSpecInfo);
-                Assert.Equal("Склад 3, ёмкость", Text(dispatcher.sensor->work_copy.specinfo.text, 64));
+                Assert.Equal("Склад 3, ёмкость", Module1.Cp1251ToString(dispatcher.sensor->work_copy.specinfo.text, 64));
                 StandIn.Stop(dispatcher);
             }
         }
